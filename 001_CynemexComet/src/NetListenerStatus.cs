@@ -1,0 +1,11 @@
+namespace Cynemex.Comet
+{
+    /// <summary>
+    /// Closed is the first member, so it is the default value.
+    /// </summary>
+    public enum NetListenerStatus
+    {
+        Closed,
+        Started
+    };
+}
