@@ -1,9 +1,5 @@
-using System;
-
 namespace Cynemex.Comet
 {
-    public delegate void ServerLog(Server sender, String text);
-
     /// <summary>
     /// Closed is the first member, so it is the default value.
     /// </summary>
