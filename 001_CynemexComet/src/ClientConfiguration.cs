@@ -5,7 +5,8 @@ using System.Xml.Serialization;
 
 namespace Cynemex.Comet
 {
-    internal class ClientConfiguration
+    [XmlRoot("CometControlConfiguration")]
+    public class ClientConfiguration
     {
         private static ClientConfiguration instance;
         public static ClientConfiguration Instance

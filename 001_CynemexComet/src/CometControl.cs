@@ -2,6 +2,11 @@ using System;
 using System.Web.UI;
 using System.ComponentModel;
 
+[assembly: WebResource("Cynemex.Comet.comet.js", "text/javascript")]
+[assembly: WebResource("Cynemex.Comet.swfobject.js", "text/javascript")]
+[assembly: WebResource("Cynemex.Comet.comet.swf", "application/x-shockwave-flash")]
+[assembly: WebResource("Cynemex.Comet.expressinstall.swf", "application/x-shockwave-flash")]
+
 namespace Cynemex.Comet
 {
     /// <summary>
