@@ -90,6 +90,16 @@ namespace Cynemex.Tests
         }
 
         [Fact]
+        public void ClientRejectsEmptyArguments()
+        {
+            ConnectClient("news");
+            Assert.Throws<ArgumentNullException>(delegate { host.Invoke(delegate { client.Register("", "news", "data"); }); });
+            Assert.Throws<ArgumentNullException>(delegate { host.Invoke(delegate { client.Push("", "news", "data"); }); });
+            Assert.Throws<ArgumentNullException>(delegate { host.Invoke(delegate { client.Publish("news", ""); }); });
+            Assert.Throws<ArgumentNullException>(delegate { host.Invoke(delegate { client.Subscribe(""); }); });
+        }
+
+        [Fact]
         public void ClientIsToldWhenTheServerCloses()
         {
             ConnectClient("news");
