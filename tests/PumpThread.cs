@@ -14,7 +14,7 @@ namespace Cynemex.Tests
     /// </summary>
     public class PumpThread : IDisposable
     {
-        public readonly MessagePump Pump = new MessagePump();
+        private MessagePump pump = new MessagePump();
         private BlockingCollection<string> records = new BlockingCollection<string>();
         private Thread thread;
         private ManualResetEvent done = new ManualResetEvent(false);
@@ -28,8 +28,8 @@ namespace Cynemex.Tests
 
         private void Run()
         {
-            SynchronizationContext.SetSynchronizationContext(Pump);
-            Pump.Run();
+            SynchronizationContext.SetSynchronizationContext(pump);
+            pump.Run();
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Cynemex.Tests
         {
             done.Reset();
             error = null;
-            Pump.Post(new SendOrPostCallback(RunAction), action);
+            pump.Post(new SendOrPostCallback(RunAction), action);
             Assert.True(done.WaitOne(5000), "The pump did not run the call");
             if (error != null)
                 throw error;
@@ -79,7 +79,7 @@ namespace Cynemex.Tests
 
         public virtual void Dispose()
         {
-            Pump.Quit();
+            pump.Quit();
             thread.Join();
         }
     }
