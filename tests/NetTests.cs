@@ -42,6 +42,66 @@ namespace Cynemex.Tests
             pump.Expect("listener close");
         }
 
+        [Fact]
+        public void ListenerAndClientWithoutHandlersServeAndDropTheClosedClient()
+        {
+            NetClient[] clients = null;
+            pump.Invoke(delegate
+            {
+                listener = new NetListener();
+                listener.Port = 5010;
+                listener.Start();
+                client = new NetClient();
+                client.Connect("localhost", 5010);
+                client.BeginRead(clientBuffer, 0, clientBuffer.Length);
+            });
+            do
+                pump.Invoke(delegate { clients = listener.Clients; });
+            while (clients.Length == 0);
+            pump.Invoke(delegate
+            {
+                accepted = clients[0];
+                accepted.OnRead += new NetClientRead(listener_OnRead);
+                accepted.OnClose += new NetClientClose(listener_OnClose);
+                accepted.BeginRead(acceptedBuffer, 0, acceptedBuffer.Length);
+                accepted.BeginWrite(Encoding.UTF8.GetBytes("pong"));
+                client.BeginWrite(Encoding.UTF8.GetBytes("ping"));
+            });
+            pump.Expect("listener read ping");
+            pump.Invoke(delegate { client.Close(); });
+            pump.Expect("listener close");
+            pump.Invoke(delegate { Assert.Empty(listener.Clients); });
+        }
+
+        [Fact]
+        public void FailedAsynchronousConnectRaisesCloseInBothCopies()
+        {
+            pump.Invoke(delegate
+            {
+                client = new NetClient();
+                client.OnClose += new NetClientClose(client_OnClose);
+                client.BeginConnect("localhost", 5019);
+            });
+            pump.Expect("client close");
+            pump.Invoke(delegate
+            {
+                Cynemex.Comet.NetClient comet = new Cynemex.Comet.NetClient();
+                comet.OnClose += new Cynemex.Comet.NetClientClose(comet_OnClose);
+                comet.BeginConnect("localhost", 5019);
+            });
+            pump.Expect("comet close");
+        }
+
+        private void client_OnClose(NetClient sender)
+        {
+            pump.Record("client close");
+        }
+
+        private void comet_OnClose(Cynemex.Comet.NetClient sender)
+        {
+            pump.Record("comet close");
+        }
+
         private void listener_OnConnect(NetClient sender)
         {
             accepted = sender;
@@ -68,7 +128,8 @@ namespace Cynemex.Tests
 
         public void Dispose()
         {
-            pump.Invoke(delegate { listener.Close(); });
+            if (listener != null)
+                pump.Invoke(delegate { listener.Close(); });
             pump.Dispose();
         }
     }

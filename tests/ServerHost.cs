@@ -17,6 +17,7 @@ namespace Cynemex.Tests
         public ServerHost()
         {
             ServerConfiguration.Instance.AuthenticationTimeout = 2000;
+            ServerConfiguration.Instance.ClientAuthenticationString = ClientConfiguration.Instance.ClientAuthenticationString;
             Invoke(delegate
             {
                 Server = new Server();

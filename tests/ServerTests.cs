@@ -119,12 +119,15 @@ namespace Cynemex.Tests
         [Fact]
         public void WrongClientAuthenticationAndUnknownCometAreClosed()
         {
+            // A server whose configuration sets no string refuses the client's default one.
+            ServerConfiguration.Instance.ClientAuthenticationString = new ServerConfiguration().ClientAuthenticationString;
             Event ev = new Event();
             ev.EventType = EventType.Subscribe;
             ev.Channel = "news";
-            ev.ClientAuthenticationString = "wrong";
+            ev.ClientAuthenticationString = ClientConfiguration.Instance.ClientAuthenticationString;
             using (TcpClient publisher = new TcpClient("localhost", ServerConfiguration.Instance.ClientPort))
             {
+                publisher.GetStream().ReadTimeout = 10000;
                 ServerHost.Send(publisher, Event.Serialize(ev));
                 Assert.Null(ServerHost.Read(publisher));
             }

@@ -17,6 +17,7 @@ namespace Cynemex.Comet
         // Serialized events separated by a null byte
         
         private string data = "";
+        private Decoder decoder = Encoding.UTF8.GetDecoder();
 
         public string Data
         {
@@ -31,9 +32,11 @@ namespace Cynemex.Comet
             if (!(buffer != null && buffer.Length > 0 && length > 0 && length <= buffer.Length))
                 throw new ArgumentException();
 
-            // Bytes are decoded per call, so a multi-byte UTF-8 character split across two reads
-            // is not rejoined here.
-            this.data += Encoding.UTF8.GetString(buffer, 0, length);
+            // The decoder keeps the start of a multi-byte UTF-8 character split across two reads
+            // until the rest arrives.
+            char[] chars = new char[this.decoder.GetCharCount(buffer, 0, length)];
+            this.decoder.GetChars(buffer, 0, length, chars, 0);
+            this.data += new string(chars);
         }
 
         public void PushBytes(byte[] buffer)
@@ -87,8 +90,10 @@ namespace Cynemex.Comet
 
         public XmlDocument PopXmlDocument()
         {
-            // Returns null when no complete event is buffered, which LoadXml then rejects.
+            // Returns null when no complete event is buffered.
             string s = this.PopString();
+            if (s == null)
+                return null;
 
             XmlDocument buffer = new XmlDocument();
             buffer.LoadXml(s);

@@ -192,6 +192,8 @@ namespace Cynemex.Comet
         public void BeginConnect()
         {
             CheckConnectStatus();
+            lock (this)
+                status = NetClientStatus.Connecting;
             tcpClient = new TcpClient();
             tcpClient.BeginConnect(hostname, port, new AsyncCallback(ConnectCallback), null);
         }
@@ -212,6 +214,8 @@ namespace Cynemex.Comet
         public void Connect()
         {
             CheckConnectStatus();
+            lock (this)
+                status = NetClientStatus.Connecting;
             try
             {
                 tcpClient = new TcpClient();

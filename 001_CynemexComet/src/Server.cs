@@ -66,11 +66,12 @@ namespace Cynemex.Comet
         }
 
         /// <summary>
-        /// Dispose all resources, same as Close().
+        /// Dispose all resources: closes the server and releases its timer.
         /// </summary>
         public void Dispose()
         {
             Close();
+            connectionTimer.Dispose();
         }
 
         #region Server

@@ -34,7 +34,8 @@ namespace Cynemex.Comet
         public int ClientPort = 5001;
         public int CometPort = 5002;
         public string PolicyFileName = "policyfile.xml";
-        public string ClientAuthenticationString = "CLIENT_AUTHENTICATION_STRING";
+        // Unknown until the configuration sets it, so no client authenticates without it.
+        public string ClientAuthenticationString = Guid.NewGuid().ToString();
         public int AuthenticationTimeout = 60000;
     }
 

@@ -23,7 +23,7 @@ namespace Cynemex.Net {
     //
     // A NetClient will produce several events corresponding to a state change
     // NetClient(TcpClient) -> Connected
-    // BeginConnect() -> Connect
+    // BeginConnect() -> Connect or Close
     // Connect() -> no event or (exception from Connect())
     // Close() -> no event
     // BeginWrite() -> Write or Close
@@ -137,9 +137,10 @@ namespace Cynemex.Net {
 
         public void BeginConnect() {
             CheckConnectStatus();
+            // Connecting while the connect is pending, so Close can release it and a failure
+            // raises OnClose.
+            lock (this) { status = NetClientStatus.Connecting; }
             tcpClient = new TcpClient();
-            // The status stays Closed while the connect is pending, so a second BeginConnect or
-            // Connect passes CheckConnectStatus during that time.
             tcpClient.BeginConnect(hostname, port, ConnectCallback, null);
         }
 
@@ -151,6 +152,7 @@ namespace Cynemex.Net {
 
         public void Connect() {
             CheckConnectStatus();
+            lock (this) { status = NetClientStatus.Connecting; }
             try {
                 tcpClient = new TcpClient();
                 tcpClient.Connect(hostname, port);
@@ -277,7 +279,7 @@ namespace Cynemex.Net {
         private void ConnectCallback(IAsyncResult asyncResult) {
             try {
                 tcpClient.EndConnect(asyncResult);
-                // XXX: because the state is Closed, GetStream is accessed asynchronously
+                // XXX: because the state is Connecting, GetStream is accessed asynchronously
                 stream = tcpClient.GetStream();
             } catch {
                 // A failed connect posts OnClose, not OnConnect.
@@ -319,21 +321,20 @@ namespace Cynemex.Net {
         }
 
         private void HandleWrite(Object state) {
-            // The handlers run on the captured context; with no subscriber the event field is null
-            // and the call throws there.
-            _OnWrite(this);
+            // The handlers run on the captured context; with no subscriber nothing is called.
+            if (_OnWrite != null) _OnWrite(this);
         }
 
         private void HandleRead(Object state) {
-            _OnRead(this, (int)state);
+            if (_OnRead != null) _OnRead(this, (int)state);
         }
 
         private void HandleClose(Object state) {
-            _OnClose(this);
+            if (_OnClose != null) _OnClose(this);
         }
 
         private void HandleConnect(Object state) {
-            _OnConnect(this);
+            if (_OnConnect != null) _OnConnect(this);
         }
     }
 }

@@ -175,23 +175,23 @@ namespace Cynemex.Net {
             }
             // OnConnect runs on the context thread right after acceptance; handlers usually start
             // reading here.
-            _OnConnect(client);
+            if (_OnConnect != null) _OnConnect(client);
         }
 
         private void HandleClose(NetClient client) {
             // The handler still sees the closing client in Clients; it is removed only afterwards.
-            _OnClose(client);
+            if (_OnClose != null) _OnClose(client);
             lock (clients) {
                 clients.Remove(client);
             }
         }
 
         private void HandleWrite(NetClient client) {
-            _OnWrite(client);
+            if (_OnWrite != null) _OnWrite(client);
         }
 
         private void HandleRead(NetClient client, int length) {
-            _OnRead(client, length);
+            if (_OnRead != null) _OnRead(client, length);
         }
     }
 }
