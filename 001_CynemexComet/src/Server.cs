@@ -98,7 +98,7 @@ namespace Cynemex.Comet
             if (status == ServerStatus.Closed)
                 return;
             status = ServerStatus.Closed;
-            connectionTimer.Change(-1, -1);
+            connectionTimer.Change(Timeout.Infinite, Timeout.Infinite);
             clientListener.Close(true);
             cometListener.Close(true);
             registrations.Clear();
