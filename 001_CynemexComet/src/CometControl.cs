@@ -181,8 +181,8 @@ namespace Cynemex.Comet
             writer.Write("\r\n" +
                 "<script type=\"text/javascript\">\r\n" +
                 "    var comet = new Comet({\r\n" +
-                "        host: " + Utility.SerializeJSON(ClientConfiguration.Instance.CometHostname.ToString()) + ",\r\n" +
-                "        port: " + (ClientConfiguration.Instance.CometPort).ToString() + ",\r\n" +
+                "        host: " + Utility.SerializeJSON(ClientConfiguration.Instance.CometHostname) + ",\r\n" +
+                "        port: " + ClientConfiguration.Instance.CometPort.ToString() + ",\r\n" +
                 "        comet_authentication_string: " + Utility.SerializeJSON(this.CometAuthenticationString) + ",\r\n" +
                 "        channel: " + Utility.SerializeJSON(this.Channel) + ",\r\n" +
                 "        swf_address: \"" + this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "Cynemex.Comet.comet.swf") + "\",\r\n" +
